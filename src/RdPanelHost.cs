@@ -109,7 +109,7 @@ internal static class RdPanelHost
                         if (session == null)
                         {
                             session = new RdWindowsSession();
-                            sessionTask = session.RunAfterLocalConfirmAsync(configuredRelay);
+                            sessionTask = session.RunAfterLocalConfirmAsync(configuredRelay, null);
                         }
                     }
                     else if (action == "end")

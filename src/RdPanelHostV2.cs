@@ -28,7 +28,7 @@ internal static class RdPanelHostV2
         if (lines.Length != 1 || lines[0] != lines[0].Trim()) throw new InvalidOperationException("RD_NOT_CONFIGURED");
         // Runs the relay value through the session's check with a placeholder 32-character id, so
         // a malformed relay fails here before any session starts.
-        RdWindowsV2Session.Relay(lines[0], new string('0', 32));
+        RdWindowsSession.RelayAddress(lines[0], new string('0', 32));
         return lines[0];
     }
 
