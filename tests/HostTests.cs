@@ -44,7 +44,7 @@ public class HostTests
     }
 
     [Fact]
-    public void V1StartGoesActiveThroughTheRelay()
+    public void V1StartGoesActiveThroughTheRelayAndEndsWhenItDrops()
     {
         using (Host host = new Host(Host.Origin))
         {
@@ -55,6 +55,16 @@ public class HostTests
             Assert.Matches("^[0-9a-f]{32}$", (string)active["deviceId"]);
             Assert.Matches("^[0-9A-Z]{4}$", (string)active["pairingCode"]);
         }
+        Host.With("Valmerel-RD.cfg", "ws://127.0.0.1:1/rd/v1/connect\n", delegate
+        {
+            using (Host host = new Host(Host.Origin))
+            {
+                host.Ask(Host.V1("prepare"));
+                host.Ask(Host.V1("start"));
+                Host.Until(() => Host.State(host.Ask(Host.V1("status"))) == "ended");
+                Assert.Equal("RD_DISCONNECTED", Host.Result(host.Ask(Host.V1("status")))["terminalState"]);
+            }
+        });
     }
 
     [Fact]

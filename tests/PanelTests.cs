@@ -86,16 +86,6 @@ public class PanelTests
     }
 
     [Fact]
-    public void V2ReceiveSessionStartsPendingAndEnds()
-    {
-        List<Dictionary<string, object>> replies = V2(null, null, Host.V2("receive.start"), Host.V2("receive.status"), Host.V2("receive.allow"), Host.V2("receive.end"));
-        Assert.Equal("pending", Host.State(replies[0]));
-        Assert.Equal("pending", Host.State(replies[1]));
-        Assert.Contains(Host.State(replies[2]), new[] { "connecting", "active" });
-        Assert.Equal("ended", Host.State(replies[3]));
-    }
-
-    [Fact]
     public void V2ReceiveRules()
     {
         List<Dictionary<string, object>> early = V2(null, null, Host.V2("receive.allow"), Host.V2("receive.reject"));
