@@ -7,6 +7,7 @@
 const crypto = require('crypto');
 const fs = require('fs');
 const WebSocket = require('ws');
+const { frame, reader } = require('./frames');
 
 const origin = process.argv[2] || null;
 const relay = fs.readFileSync(process.env.DEEPSEEK_VALMEREL_CONFIG, 'utf8').split(/\r?\n/)[0];
@@ -16,6 +17,8 @@ const waiting = new Map();
 
 const mac = (key, text) => crypto.createHmac('sha256', key).update(text).digest();
 const expand = (prk, info, count) => mac(prk, Buffer.concat([Buffer.from(info, 'ascii'), Buffer.from([1])])).subarray(0, count);
+
+const connected = () => !!link && link.socket.readyState === WebSocket.OPEN;
 
 function fail(code) { return Object.assign(new Error(code), { code }); }
 
@@ -65,7 +68,7 @@ function connect(data) {
 }
 
 function request(data) {
-  if (!link || link.socket.readyState !== WebSocket.OPEN) throw fail('NOT_CONNECTED');
+  if (!connected()) throw fail('NOT_CONNECTED');
   const requestId = crypto.randomUUID();
   const body = JSON.stringify({ requestId, deviceId: link.wireDeviceId, sessionId: link.sessionId, operation: data.operation || 'diagnostics.getSummary', sentAt: new Date().toISOString(), args: {} });
   link.socket.send(JSON.stringify({ v: 1, kind: 'req', body, mac: mac(link.key, `valmerel-rd-v1\nreq\n${body}`).toString('base64') }));
@@ -82,7 +85,7 @@ async function handle(frame) {
     let result;
     if (frame.action === 'help.connect') result = await connect(data);
     else if (frame.action === 'help.request') result = await request(data);
-    else if (frame.action === 'help.status') result = { connected: !!link && link.socket.readyState === WebSocket.OPEN };
+    else if (frame.action === 'help.status') result = { connected: connected() };
     else if (frame.action === 'help.disconnect') { if (link) link.socket.close(); link = null; result = { connected: false }; }
     else throw fail('RD_V2_REQUEST_INVALID');
     return { version: 2, id: frame.id, ok: true, result };
@@ -91,21 +94,9 @@ async function handle(frame) {
   }
 }
 
-function write(value) {
-  const bytes = Buffer.from(JSON.stringify(value), 'utf8');
-  const prefix = Buffer.alloc(4);
-  prefix.writeUInt32LE(bytes.length);
-  process.stdout.write(Buffer.concat([prefix, bytes]));
-}
-
-let buffered = Buffer.alloc(0);
 let queue = Promise.resolve();
-process.stdin.on('data', (chunk) => {
-  buffered = Buffer.concat([buffered, chunk]);
-  while (buffered.length >= 4 && buffered.length >= 4 + buffered.readUInt32LE(0)) {
-    const frame = JSON.parse(buffered.subarray(4, 4 + buffered.readUInt32LE(0)).toString('utf8'));
-    buffered = buffered.subarray(4 + buffered.readUInt32LE(0));
-    queue = queue.then(() => handle(frame)).then(write);
-  }
-});
+process.stdin.on('data', reader((text) => {
+  const incoming = JSON.parse(text);
+  queue = queue.then(() => handle(incoming)).then((reply) => process.stdout.write(frame(JSON.stringify(reply))));
+}));
 process.stdin.on('end', () => queue.then(() => { if (link) link.socket.close(); process.exit(0); }));
