@@ -173,6 +173,7 @@ internal sealed class RdWindowsSession : IDisposable {
         } catch (OperationCanceledException) {
         } catch (WebSocketException) {
         } catch (InvalidOperationException) {
+        } catch (DecoderFallbackException) {
         } finally { End(); }
     }
     internal string HandleFrame(string frame) {
