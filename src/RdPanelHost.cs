@@ -124,10 +124,10 @@ internal static class RdPanelHost
                     // reported as disconnected.
                     if (session != null && sessionTask != null && sessionTask.IsCompleted) { session.End(); session = null; terminalState = "RD_DISCONNECTED"; }
                     bool active = session != null && session.IsConnected;
-                    DateTime? result = session != null ? session.ExpiresAt : null;
+                    DateTime? expiresAt = session != null ? session.ExpiresAt : null;
                     // The state precedence is active, then connecting, then ended, then idle, and
                     // device id and pairing code are shown only while connected.
-                    WriteFrame(output, new { version = 1, id, ok = true, result = new { state = active ? "active" : session != null ? "connecting" : terminalState != null ? "ended" : "idle", deviceId = active ? session.DeviceId : null, pairingCode = active ? session.PairingCode : null, expiresAt = result.HasValue ? result.Value.ToString("o", CultureInfo.InvariantCulture) : null, helperCapabilities = new[] { "diagnostics.getSummary" }, terminalState } });
+                    WriteFrame(output, new { version = 1, id, ok = true, result = new { state = active ? "active" : session != null ? "connecting" : terminalState != null ? "ended" : "idle", deviceId = active ? session.DeviceId : null, pairingCode = active ? session.PairingCode : null, expiresAt = expiresAt.HasValue ? expiresAt.Value.ToString("o", CultureInfo.InvariantCulture) : null, helperCapabilities = new[] { "diagnostics.getSummary" }, terminalState } });
                 }
                 catch (Exception ex)
                 {

@@ -47,9 +47,9 @@ internal sealed class RdWindowsSession : IDisposable {
     private static string Normalize(string code) {
         if (code == null) throw new InvalidOperationException("PAIRING_CODE_INVALID");
         var s = new StringBuilder();
-        foreach (char c0 in code) {
-            if (c0 == ' ' || c0 == '-') continue; if (c0 > 127) throw new InvalidOperationException("PAIRING_CODE_INVALID");
-            char u = char.ToUpperInvariant(c0);
+        foreach (char original in code) {
+            if (original == ' ' || original == '-') continue; if (original > 127) throw new InvalidOperationException("PAIRING_CODE_INVALID");
+            char u = char.ToUpperInvariant(original);
             char c = u == 'O' ? '0' : ((u == 'I' || u == 'L') ? '1' : u);
             if (Alphabet.IndexOf(c) < 0) throw new InvalidOperationException("PAIRING_CODE_INVALID");
             s.Append(c);
@@ -64,8 +64,8 @@ internal sealed class RdWindowsSession : IDisposable {
     private static byte[] Expand(byte[] prk, string info, int count) {
         // The info string is followed by a single counter byte of 1, giving one HMAC block; count
         // must be at most 32.
-        var i = new byte[Encoding.ASCII.GetByteCount(info) + 1]; Encoding.ASCII.GetBytes(info, 0, info.Length, i, 0); i[i.Length - 1] = 1;
-        var t = Mac(prk, i); var out0 = new byte[count]; Array.Copy(t, out0, count); return out0;
+        var input = new byte[Encoding.ASCII.GetByteCount(info) + 1]; Encoding.ASCII.GetBytes(info, 0, info.Length, input, 0); input[input.Length - 1] = 1;
+        var t = Mac(prk, input); var output = new byte[count]; Array.Copy(t, output, count); return output;
     }
     private static string Hex(byte[] input) { var s = new StringBuilder(input.Length * 2); foreach (byte b in input) s.Append(b.ToString("x2", CultureInfo.InvariantCulture)); return s.ToString(); }
     /// <summary>
@@ -115,7 +115,7 @@ internal sealed class RdWindowsSession : IDisposable {
     /// </summary>
     private string Sign(string kind, string body) { return Convert.ToBase64String(Mac(key, Utf8.GetBytes(Prefix + kind + "\n" + body))); }
     private string Seal(string body) { if (!UnicodeOk(body)) throw new InvalidOperationException("FRAME_AUTH_FAILED"); return json.Serialize(new Dictionary<string, object> { { "v", 1 }, { "kind", "res" }, { "body", body }, { "mac", Sign("res", body) } }); }
-    private static bool IsP1Version(object value) {
+    private static bool IsVersionOne(object value) {
         return value is int && ((int)value) == 1 || value is long && ((long)value) == 1L || value is double && ((double)value) == 1.0 || value is decimal && ((decimal)value) == 1m;
     }
     private Dictionary<string, object> Open(string frame) {
@@ -123,7 +123,7 @@ internal sealed class RdWindowsSession : IDisposable {
             var outer = json.DeserializeObject(frame) as Dictionary<string, object>;
             // The version may arrive as int, long, double or decimal depending on how the
             // serializer parsed the number, so each numeric form of 1 is accepted.
-            if (outer == null || !outer.ContainsKey("v") || !IsP1Version(outer["v"]) || Field(outer, "kind") != "req") throw new Exception();
+            if (outer == null || !outer.ContainsKey("v") || !IsVersionOne(outer["v"]) || Field(outer, "kind") != "req") throw new Exception();
             var body = Field(outer, "body"); var mac = Field(outer, "mac");
             // A 32-byte HMAC-SHA256 tag encodes to exactly 44 Base64 characters ending in one '='
             // pad; anything else is rejected before decoding.
@@ -196,8 +196,8 @@ internal sealed class RdWindowsSession : IDisposable {
             // caps at one hour.
             if (!seen.Add(requestId)) return Response(requestId, "error", "REQUEST_ALREADY_SENT", null);
             var arch = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
-            string a = arch == "AMD64" ? "x64" : arch == "ARM64" ? "arm64" : arch == "x86" ? "x86" : "unavailable";
-            var result = new Dictionary<string, object> { { "productVersion", "unavailable" }, { "osFamily", Environment.OSVersion.Platform == PlatformID.Win32NT ? "Windows" : "unavailable" }, { "arch", a }, { "collectedAt", Stamp() } };
+            string architecture = arch == "AMD64" ? "x64" : arch == "ARM64" ? "arm64" : arch == "x86" ? "x86" : "unavailable";
+            var result = new Dictionary<string, object> { { "productVersion", "unavailable" }, { "osFamily", Environment.OSVersion.Platform == PlatformID.Win32NT ? "Windows" : "unavailable" }, { "arch", architecture }, { "collectedAt", Stamp() } };
             return Response(requestId, "ok", null, result);
         }
     }
