@@ -10,7 +10,7 @@ internal static class RdPanelHost
     /// <summary>
     /// Inbound frames may be up to 1 MiB; outbound ones are capped at 512 KiB in WriteFrame.
     /// </summary>
-    private const int MaxFrame = 1024 * 1024;
+    internal const int MaxFrame = 1024 * 1024;
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = MaxFrame };
 
     internal static byte[] ReadFrame(Stream input)

@@ -8,7 +8,7 @@ using System.Web.Script.Serialization;
 
 internal static class RdPanelHostV2
 {
-    private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 1048576 };
+    private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = RdPanelHost.MaxFrame };
 
     internal static bool IsV2Frame(byte[] first)
     {
@@ -109,8 +109,8 @@ internal static class RdPanelHostV2
                         catch { candidate.Dispose(); throw; }
                         result = session.Status();
                     }
-                    else if (action == "receive.status") result = session != null ? session.Status() : new { role = (string)"receive", state = (string)"idle" };
-                    else if (action == "receive.end") { if (session != null) session.End(); result = session != null ? session.Status() : new { role = (string)"receive", state = (string)"ended" }; }
+                    else if (action == "receive.status") result = session != null ? session.Status() : new { role = "receive", state = "idle" };
+                    else if (action == "receive.end") { if (session != null) session.End(); result = session != null ? session.Status() : new { role = "receive", state = "ended" }; }
                     else if (action == "receive.allow") { Need(session != null, "RD_V2_SESSION_UNAVAILABLE"); session.Allow(); result = session.Status(); }
                     else if (action == "receive.reject") { Need(session != null, "RD_V2_SESSION_UNAVAILABLE"); session.Reject(); result = session.Status(); }
                     else if (action == "receive.full") { Need(session != null && data != null && data.Count == 1 && data.ContainsKey("minutes"), "RD_V2_FULL_DURATION_INVALID"); session.Full(Convert.ToInt32(data["minutes"], CultureInfo.InvariantCulture)); result = session.Status(); }

@@ -128,7 +128,7 @@ internal sealed class RdWindowsSession : IDisposable {
             // A 32-byte HMAC-SHA256 tag encodes to exactly 44 Base64 characters ending in one '='
             // pad; anything else is rejected before decoding.
             if (!UnicodeOk(body) || mac == null || mac.Length != 44 || !mac.EndsWith("=", StringComparison.Ordinal)) throw new Exception();
-            var tag = Convert.FromBase64String(mac); var expected = Mac(key, Utf8.GetBytes("valmerel-rd-v1\nreq\n" + body));
+            var tag = Convert.FromBase64String(mac); var expected = Mac(key, Utf8.GetBytes(Prefix + "req\n" + body));
             // The tag is compared in constant time, then re-encoded and compared with the received
             // text, so only the one canonical Base64 spelling of a valid tag is accepted.
             if (!ConstantEqual(tag, expected) || Convert.ToBase64String(tag) != mac) throw new Exception();
@@ -144,7 +144,7 @@ internal sealed class RdWindowsSession : IDisposable {
         // Only wss is allowed, or plain ws to a loopback host. The path must be exact and carry no
         // query, fragment or user info, because the query is replaced with the session and role.
         if (!Uri.TryCreate(configured, UriKind.Absolute, out source) || (source.Scheme != "wss" && (source.Scheme != "ws" || !source.IsLoopback)) || source.AbsolutePath != "/rd/v1/connect" || source.Query.Length != 0 || source.Fragment.Length != 0 || source.UserInfo.Length != 0) throw new InvalidOperationException("RELAY_URL_INVALID");
-        var builder = new UriBuilder(source) { Query = "session=" + session + "&role=helper" }; return builder.Uri;
+        return new UriBuilder(source) { Query = "session=" + session + "&role=helper" }.Uri;
     }
     internal async Task RunAfterLocalConfirmAsync(string relay, Action onConnected) {
         // A session can be started only once: issuedAt doubles as the started flag, and the
