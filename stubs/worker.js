@@ -24,11 +24,11 @@ function fail(code) { return Object.assign(new Error(code), { code }); }
 
 function normalize(code) {
   const chars = [];
-  for (const c0 of String(code)) {
-    if (c0 === ' ' || c0 === '-') continue;
-    const u = c0.toUpperCase();
+  for (const original of String(code)) {
+    if (original === ' ' || original === '-') continue;
+    const u = original.toUpperCase();
     const c = u === 'O' ? '0' : u === 'I' || u === 'L' ? '1' : u;
-    if (c0.charCodeAt(0) > 127 || !alphabet.includes(c)) throw fail('PAIRING_CODE_INVALID');
+    if (original.charCodeAt(0) > 127 || !alphabet.includes(c)) throw fail('PAIRING_CODE_INVALID');
     chars.push(c);
   }
   if (chars.length !== 4) throw fail('PAIRING_CODE_INVALID');
